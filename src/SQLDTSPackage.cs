@@ -1,0 +1,94 @@
+using System;
+using Microsoft.Win32;
+using System.Runtime.InteropServices;
+
+namespace Torleren.Historian.TaskManager
+{
+	/// <summary>
+	/// Implementation class for the 'DTS' task controller
+	/// </summary>
+	[Guid("6C36FE83-56B8-3478-9510-F00F62DFF375")] 
+	public class SQLDTSPackage : Task
+	{
+        private Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2 package;
+
+        private int taskID;
+
+		/// <summary>
+		/// Constructor to create an instance
+		/// </summary>
+		/// <param name="scriptControl">Script control used to evaluate expressions</param>
+		public SQLDTSPackage(Torleren.TorlerenSCADA.Reports.Interop.ScriptControl scriptControl) : base(scriptControl)
+        {
+			// Package2Class is a COM object; creating it fails when the DTS runtime is not
+			// registered, and the message names the likely cause.
+			try 
+			{
+                package = new Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2Class();
+			}
+			catch (Exception e) 
+			{
+				throw new ApplicationException("An error occurred while initialising the Execute DTS Task. SQL Server Backwards Compatibility Components may not be installed. This is required to execute DTS packages.", e);
+			}
+		}
+
+
+		private void package_OnQueryCancel(string EventSource, ref bool pbCancel)
+		{
+			// Cancellation requests are always declined, so a running package is never cancelled
+			// through this handler.
+			pbCancel = false;
+
+		}
+
+		/// <summary>
+		/// Check if the package did not contain any errors
+		/// </summary>
+		/// <param name="pkg">DTS Package object</param>
+		private bool packageISOK (Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2 pkg)
+		{
+			bool allOk = true;
+
+            Torleren.TorlerenSCADA.Reports.Interop.DTS.Step stepItem;
+            foreach (Torleren.TorlerenSCADA.Reports.Interop.DTS.Step stepItem_loopVariable in pkg.Steps)
+            {
+                stepItem = stepItem_loopVariable;
+                // Only the first failed step is reported; the break stops further steps being
+                // checked.
+                if (stepItem.ExecutionResult == Torleren.TorlerenSCADA.Reports.Interop.DTS.DTSStepExecResult.DTSStepExecResult_Failure)
+                {
+                    int lErrorCode = 0;
+                    string strSource = null;
+                    string strDescription = null;
+                    string strHelpFile = null;
+                    int lHelpContext = 0;
+                    string strIDofInterfaceWithError = null;
+
+                    stepItem.GetExecutionErrorInfo(ref lErrorCode,
+                        ref strSource,
+                        ref strDescription,
+                        ref strHelpFile,
+                        ref lHelpContext,
+                        ref strIDofInterfaceWithError);
+
+                    allOk = false;
+
+                    // taskID here is the field, which nothing shown ever sets, so it holds 0.
+                    this.OnError(taskID,
+                        new Exception("Package Errored, Name=" +
+                        pkg.Name +
+                        "\nDescription=" +
+                        strDescription +
+                        "\nErrorSource=" +
+                        strSource +
+                        "\nErrorCode=" +
+                        lErrorCode));
+
+                    break;
+                }
+            }
+
+			return allOk;
+		}
+	}
+}
