@@ -355,8 +355,8 @@ namespace Torleren.Historian.TaskManager
             string sqlCommand = string.Format(
                 sql, fieldList,
 				tableName,
-                fromTime.ToString(this.universalDateTimeFormat),
-                toTime.ToString(this.universalDateTimeFormat),
+                fromTime.ToString(universalDateTimeFormat),
+                toTime.ToString(universalDateTimeFormat),
 				this.AddCommandQuotes(destinationColumns[onDateTimeIndex], sqlFieldQuotePrefix, sqlFieldQuoteSuffix));
 
             return sqlCommand;

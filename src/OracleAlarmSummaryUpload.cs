@@ -325,8 +325,8 @@ namespace Torleren.Historian.TaskManager
 				sqlCommand = string.Format(
 					sql, fieldList,
 					tableName,
-					fromTime.ToString(this.universalDateTimeFormat),
-					toTime.ToString(this.universalDateTimeFormat),
+					fromTime.ToString(universalDateTimeFormat),
+					toTime.ToString(universalDateTimeFormat),
 					this.AddCommandQuotes(destinationColumns[onDateTimeIndex], oracleFieldQuotePrefix, oracleFieldQuoteSuffix));
 			}
 

@@ -33,6 +33,66 @@ namespace Torleren.Historian.TaskManager
 		}
 
 
+		/// <summary>
+		/// Runs the DTS package for the task with the specified id.
+		/// An OnSuccess or an OnError event is raised at the completion of 
+		/// the action of the task
+		/// </summary>
+		/// <param name="connString">The connection string of the master to get the task properties</param>
+		/// <param name="taskID">The ID of the task that is being executed</param>
+		public override void Execute(string connString, int taskID)
+		{
+			try
+			{
+				if (connString == null)
+				{
+					OnError(taskID, new ArgumentNullException("connString"));
+				}
+				if (connString == String.Empty)
+				{
+					OnError(taskID, new ArgumentException("connString can not be empty","connString"));
+				}
+				if (taskID <= 0)
+				{
+					OnError(taskID, new ArgumentException("taskID should be greater than zero","taskID"));
+				}
+
+				this.connectionString = connString;
+				this.taskID = taskID;
+
+				OnStart(taskID);
+
+				SQLDTSPackageTaskInfo task = new SQLDTSPackageTaskInfo(connString, taskID);
+
+				package.OnQueryCancel += new Torleren.TorlerenSCADA.Reports.Interop.DTS.OnQueryCancelEventHandler(package_OnQueryCancel);
+
+				// A storage file is used when one is given; otherwise the package is loaded from
+				// the server with its credentials.
+				if (task.DtsPackageFilename != null && task.DtsPackageFilename.Length > 0)
+				{
+					package.LoadFromStorageFile(task.DtsPackageFilename, task.DtsPackagePassword,
+						task.DtsPackageID, task.DtsPackageVersionID, task.DtsPackageName);
+				}
+				else
+				{
+					package.LoadFromSQLServer(task.DtsPackageServer, task.DtsPackageServerUsername, task.DtsPackageServerPassword,
+						task.DtsPackagePassword, task.DtsPackageID, task.DtsPackageVersionID, task.DtsPackageName);
+				}
+
+				package.Execute();
+
+				// packageISOK reports the first failed step through OnError itself.
+				if (packageISOK(package))
+				{
+					OnSuccess(taskID);
+				}
+			}
+			catch (Exception ex)
+			{
+				OnError(taskID, ex);
+			}
+		}
+
 		private void package_OnQueryCancel(string EventSource, ref bool pbCancel)
 		{
 			// Cancellation requests are always declined, so a running package is never cancelled
@@ -73,7 +133,7 @@ namespace Torleren.Historian.TaskManager
 
                     allOk = false;
 
-                    // taskID here is the field, which nothing shown ever sets, so it holds 0.
+                    // taskID here is the field that Execute sets.
                     this.OnError(taskID,
                         new Exception("Package Errored, Name=" +
                         pkg.Name +

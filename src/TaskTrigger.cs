@@ -24,10 +24,6 @@ namespace Torleren.Historian.TaskManager
 		string messageDelimiter = "/";
 		TaskEvents taskEvents;
 		TaskTracer taskTracer;
-		/// <summary>
-		/// Never reset to false in the code shown, so once one task on this trigger succeeds, later
-		/// calls to ExecuteTask also return true.
-		/// </summary>
 		bool taskSuccess;
 		Tracer		tracer;
 		ScriptControl	scriptControl;
@@ -48,6 +44,7 @@ namespace Torleren.Historian.TaskManager
             int tid = System.Threading.Thread.CurrentThread.ManagedThreadId;
             string methodName = "ExecuteTask():ThreadID=" + tid.ToString();
             
+			taskSuccess = false;
 			taskTracer.TaskID = taskID;
 			taskTracer.SetTaskCalled();
 
