@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using Xunit;
@@ -72,8 +73,8 @@ namespace Torleren.Historian.TaskManager.Tests
 		}
 
 		[Theory]
-		[InlineData(false, "first\techo one\nsecond\techo two\n", null)]
-		[InlineData(true, "first\techo one\nsecond\techo two\n", null)]
+		[InlineData(false, "first\techo one\nsecond\techo two > ran.txt\n", null)]
+		[InlineData(true, "first\techo one\nsecond\techo two > ran.txt\n", null)]
 		[InlineData(false, "first\techo one\nsecond\techo broken >&2; exit 4\n", "Package Errored, Name=Nightly\nDescription=broken")]
 		[InlineData(null, "", "DTSPackageServer,DTSPackageFilename property is missing or empty for task id: 1")]
 		public void DtsTaskRunsThePackageSteps(bool? fromServer, string package, string error)
@@ -82,29 +83,24 @@ namespace Torleren.Historian.TaskManager.Tests
 			{
 				string packageID = "{6B2B2C4E-0000-4000-8000-000000000001}";
 				string versionID = "{6B2B2C4E-0000-4000-8000-000000000002}";
-				string[] source = new string[0];
+				List<string> properties = new List<string> { "DTSPackageName", "Nightly", "DTSPackageID", packageID, "DTSPackageVersionID", versionID };
 				if (fromServer == true)
 				{
 					folder.Execute("msdb.db", "CREATE TABLE sysdtspackages (name nvarchar(128), id nvarchar(40), versionid nvarchar(40), packagedata ntext);" +
 						"INSERT INTO sysdtspackages VALUES ('Nightly', @id, @versionid, @data)", "@id", packageID, "@versionid", versionID, "@data", package);
-					source = new string[] { "DTSPackageServer", "msdb.db", "DTSPackageServerUsername", "sa" };
+					properties.AddRange(new string[] { "DTSPackageServer", "msdb.db", "DTSPackageServerUsername", "sa" });
 				}
 				else if (fromServer == false)
 				{
-					File.WriteAllText("nightly.dts", package.Replace("echo two", "echo two > ran.txt"));
-					source = new string[] { "DTSPackageFilename", "nightly.dts" };
+					File.WriteAllText("nightly.dts", package);
+					properties.AddRange(new string[] { "DTSPackageFilename", "nightly.dts" });
 				}
-				folder.AddTask(1, TaskType.ExecuteDTSPackage, "DTSPackageName", "Nightly", "DTSPackageID", packageID, "DTSPackageVersionID", versionID);
-				folder.AddTask(2, TaskType.ExecuteDTSPackage, source);
-				folder.Execute("historian.db", "UPDATE tb_TaskProperties SET TaskID = 1 WHERE TaskID = 2");
+				folder.AddTask(1, TaskType.ExecuteDTSPackage, properties.ToArray());
 
 				Assert.Equal(error == null, folder.RunTask(1));
-				Assert.Equal(error == null ? "1|" : "0|", folder.History(1).Substring(0, 2));
-				if (error != null)
-				{
-					Assert.Contains(error, folder.History(1));
-				}
-				Assert.Equal(fromServer == false && error == null, File.Exists("ran.txt"));
+				Assert.StartsWith(error == null ? "1|" : "0|", folder.History(1));
+				Assert.Contains(error ?? "", folder.History(1));
+				Assert.Equal(error == null, File.Exists("ran.txt"));
 			}
 		}
 

@@ -50,12 +50,14 @@ namespace Torleren.Historian.TaskManager.Tests
 			return DateTime.SpecifyKind(DateTime.Parse(utcTime), DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff");
 		}
 
-		[Fact]
-		public void AlarmUploadToSqlServerAddsTheWindowsAlarmsThenUpdatesThem()
+		[Theory]
+		[InlineData("datetime")]
+		[InlineData("nvarchar(30)")]
+		public void AlarmUploadToSqlServerAddsTheWindowsAlarmsThenUpdatesThem(string timeType)
 		{
 			using (WorkingFolder folder = newFolder())
 			{
-				folder.Execute("reports.db", "CREATE TABLE Alarms (AlarmTag nvarchar(50), OnTime datetime, Description nvarchar(100), State int, " +
+				folder.Execute("reports.db", "CREATE TABLE Alarms (AlarmTag nvarchar(50), OnTime " + timeType + ", Description nvarchar(100), State int, " +
 					"PRIMARY KEY (AlarmTag, OnTime))");
 				addAlarm(folder, "TIC1", "2024-03-01 10:00:00.000", "High");
 				addAlarm(folder, "TIC2", "2024-03-01 11:00:00.000", "Low");

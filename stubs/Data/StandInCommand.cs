@@ -90,23 +90,21 @@ namespace StandIns.Data
 			Match exec = execStatement.Match(commandText.Trim());
 			if (commandType == CommandType.StoredProcedure)
 			{
-				prepareProcedure(command, commandText.Trim(), null);
+				string[] declared;
+				command.CommandText = procedureBody(command, commandText.Trim(), out declared);
+				bindByName(command);
 			}
 			else if (exec.Success)
 			{
+				string[] declared;
+				command.CommandText = procedureBody(command, exec.Groups["name"].Value, out declared);
 				string args = exec.Groups["args"].Value.Trim();
-				prepareProcedure(command, exec.Groups["name"].Value, args.Length == 0 ? new string[0] : args.Split(','));
+				bindInOrder(command, declared, args.Length == 0 ? new string[0] : args.Split(','));
 			}
 			else
 			{
 				command.CommandText = StandInDatabase.ToSqlite(commandText);
-				foreach (DbParameter parameter in parameters)
-				{
-					if (parameter.Direction == ParameterDirection.Input || parameter.Direction == ParameterDirection.InputOutput)
-					{
-						command.Parameters.AddWithValue(sqliteName(parameter.ParameterName), StandInDatabase.ToSqliteValue(parameter.Value));
-					}
-				}
+				bindByName(command);
 			}
 			return new StandInDataReader(command.ExecuteReader(), command);
 		}
@@ -135,45 +133,50 @@ namespace StandIns.Data
 
 		#region Stored procedures
 		/// <summary>
-		/// Makes the command run a stored procedure's body. Its parameters are bound by name, or,
-		/// for "EXEC name @a, @b", the arguments in the order that sys_Procedures declares.
+		/// The body of a stored procedure, in SQLite's form, and its parameter names in call order.
 		/// </summary>
-		private void prepareProcedure(SqliteCommand command, string name, string[] args)
+		private static string procedureBody(SqliteCommand command, string name, out string[] declared)
 		{
 			command.CommandText = "SELECT Parameters, Body FROM sys_Procedures WHERE Name = @name";
 			command.Parameters.AddWithValue("@name", StandInDatabase.ToSqlite(name).Trim('[', ']'));
-			string declared;
-			string body;
 			using (SqliteDataReader reader = command.ExecuteReader())
 			{
 				if (!reader.Read())
 				{
 					throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
 				}
-				declared = reader.IsDBNull(0) ? "" : reader.GetString(0);
-				body = reader.GetString(1);
+				declared = (reader.IsDBNull(0) ? "" : reader.GetString(0)).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+				string body = reader.GetString(1);
+				command.Parameters.Clear();
+				return StandInDatabase.ToSqlite(body);
 			}
+		}
 
-			command.Parameters.Clear();
-			command.CommandText = StandInDatabase.ToSqlite(body);
-			if (args == null)
+		/// <summary>
+		/// Binds the input parameters of this command by their names.
+		/// </summary>
+		private void bindByName(SqliteCommand command)
+		{
+			foreach (DbParameter parameter in parameters)
 			{
-				foreach (DbParameter parameter in parameters)
+				if (parameter.Direction == ParameterDirection.Input || parameter.Direction == ParameterDirection.InputOutput)
 				{
-					if (parameter.Direction == ParameterDirection.Input || parameter.Direction == ParameterDirection.InputOutput)
-					{
-						command.Parameters.AddWithValue(sqliteName(parameter.ParameterName), StandInDatabase.ToSqliteValue(parameter.Value));
-					}
+					command.Parameters.AddWithValue(sqliteName(parameter.ParameterName), StandInDatabase.ToSqliteValue(parameter.Value));
 				}
-				return;
 			}
+		}
 
-			string[] names = declared.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			for (int i = 0; i < args.Length && i < names.Length; i++)
+		/// <summary>
+		/// Binds the arguments of "EXEC name @a, 'text'" to the procedure's parameters in order: a
+		/// parameter of this command or a literal.
+		/// </summary>
+		private void bindInOrder(SqliteCommand command, string[] declared, string[] args)
+		{
+			for (int i = 0; i < args.Length && i < declared.Length; i++)
 			{
 				string arg = args[i].Trim();
 				object value = arg.StartsWith("@") ? parameters[arg].Value : arg.Trim('\'');
-				command.Parameters.AddWithValue(sqliteName(names[i].Trim()), StandInDatabase.ToSqliteValue(value));
+				command.Parameters.AddWithValue(sqliteName(declared[i].Trim()), StandInDatabase.ToSqliteValue(value));
 			}
 		}
 

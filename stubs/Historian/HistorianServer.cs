@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using StandIns.Data;
 using StandIns.Historian;
 using Torleren.Historian.Historian;
 
@@ -30,7 +31,6 @@ namespace Torleren.Historian.HistorianConnector
 	/// </summary>
 	internal class HistorianServer : IHistorian
 	{
-		private const string textTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
 		private const int tabular = 1;
 
 		public string GetActiveComputer(string dataSourceName)
@@ -67,7 +67,7 @@ namespace Torleren.Historian.HistorianConnector
 					if (values[i] is DateTime)
 					{
 						DateTime local = (DateTime)values[i] + utcOffset;
-						values[i] = timeType == typeof(string) ? (object)local.ToString(textTimeFormat, CultureInfo.InvariantCulture) : local;
+						values[i] = timeType == typeof(string) ? (object)local.ToString(StandInDatabase.DateTimeFormat, CultureInfo.InvariantCulture) : local;
 					}
 				}
 				alarms.Rows.Add(values);

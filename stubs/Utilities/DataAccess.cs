@@ -13,15 +13,15 @@ namespace Torleren.Historian.Utilities
 		/// <summary>
 		/// The historian.ini section and key that hold the configuration database's connection string.
 		/// </summary>
-		public const string DatabaseSection = "Database";
-		public const string ConnectionStringKey = "ConnectionString";
+		private const string databaseSection = "Database";
+		private const string connectionStringKey = "ConnectionString";
 
 		/// <summary>
 		/// The configuration database's connection string, or null when historian.ini has none.
 		/// </summary>
 		public static string GetConnectionString()
 		{
-			object value = new P2BRegistry().GetP2BRegistryValue(DatabaseSection, ConnectionStringKey);
+			object value = new P2BRegistry().GetP2BRegistryValue(databaseSection, connectionStringKey);
 			return value == null ? null : value.ToString();
 		}
 

@@ -16,14 +16,14 @@ namespace Torleren.Historian.Utilities
 		/// <summary>
 		/// The file that holds the settings, in the working directory.
 		/// </summary>
-		public const string FileName = "historian.ini";
+		private const string fileName = "historian.ini";
 
 		/// <summary>
 		/// The value of a key in a section, or null when the file, the section or the key is missing.
 		/// </summary>
 		public object GetP2BRegistryValue(string section, string key)
 		{
-			string path = Path.Combine(Directory.GetCurrentDirectory(), FileName);
+			string path = Path.Combine(Directory.GetCurrentDirectory(), fileName);
 			if (!File.Exists(path))
 			{
 				return null;
