@@ -49,7 +49,7 @@ namespace Torleren.Historian.TaskManager.Tests
 		{
 			using (WorkingFolder folder = new WorkingFolder())
 			{
-				Assert.ThrowsAny<Exception>(() => folder.RunTask(99));
+				Assert.Throws<NullReferenceException>(() => folder.RunTask(99));
 			}
 		}
 
