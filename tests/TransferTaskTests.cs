@@ -33,7 +33,7 @@ namespace Torleren.Historian.TaskManager.Tests
 			return folder;
 		}
 
-		private static void addSample(WorkingFolder folder, string tag, string utcTime, double value)
+		private static void addSample(WorkingFolder folder, string tag, string utcTime, object value)
 		{
 			folder.Execute("historian.db", "INSERT INTO hs_TagSamples (DataSource, TagName, Time, Value) VALUES ('Plant', @tag, @time, @value)",
 				"@tag", tag, "@time", utcTime, "@value", value);
@@ -159,15 +159,15 @@ namespace Torleren.Historian.TaskManager.Tests
 		}
 
 		[Theory]
-		[InlineData("0", "10.0 20.0")]
-		[InlineData("30m", "10.0 15.0 20.0")]
+		[InlineData("0", "10.0 20.75")]
+		[InlineData("30m", "10.0 15.375 20.75")]
 		public void HistorianTagUploadWritesRawOrInterpolatedSamples(string samplePeriod, string values)
 		{
 			using (WorkingFolder folder = newFolder())
 			{
 				folder.Execute("reports.db", "CREATE TABLE History (TagName nvarchar(50), SampleTime datetime, Value float, Quality int, DataType smallint)");
 				addSample(folder, "TIC1", "2024-03-01 10:00:00.000", 10);
-				addSample(folder, "TIC1", "2024-03-01 11:00:00.000", 20);
+				addSample(folder, "TIC1", "2024-03-01 11:00:00.000", 20.75);
 				folder.AddTask(1, TaskType.UploadHistorianTagData, "SourceTags", "1", "SourceHistorianFolderID", "1",
 					"SourceColumns", "Name|TimeStamp|Value|QualityFlags|Type", "P2BVariable(\"StartDateTime\")", window,
 					"P2BVariable(\"EndDateTime\")", windowEnd, "P2BVariable(\"SamplePeriod\")", samplePeriod,

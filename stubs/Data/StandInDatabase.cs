@@ -208,6 +208,8 @@ namespace StandIns.Data
 				case "text":
 				case "ntext":
 					return typeof(string);
+				case "sql_variant":
+					return typeof(object);
 				default:
 					return sqliteType == typeof(long) ? typeof(int) : sqliteType;
 			}
@@ -218,7 +220,7 @@ namespace StandIns.Data
 		/// </summary>
 		internal static object ConvertValue(object value, Type type)
 		{
-			if (value is DBNull || value.GetType() == type)
+			if (value is DBNull || value.GetType() == type || type == typeof(object))
 			{
 				return value;
 			}
