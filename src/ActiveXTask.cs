@@ -43,14 +43,17 @@ namespace Torleren.Historian.TaskManager
 				if (connString == null)
 				{
 					this.OnError(taskID, new ArgumentNullException("connString"));
+					return;
 				}
 				if (connString == String.Empty)
 				{
 					OnError(taskID, new ArgumentException("connString can not be empty","connString"));
+					return;
 				}
 				if (taskID <= 0)
 				{
 					OnError(taskID, new ArgumentException("taskID should be greater than zero","taskID"));
+					return;
 				}
 
 				OnStart(taskID);
@@ -122,10 +125,7 @@ namespace Torleren.Historian.TaskManager
 			}
 			catch (Exception ex)
 			{
-				// this.taskID is assigned only after ActiveXTaskInfo has loaded. An exception
-				// before that point reports the value left from an earlier call, or 0 on the first
-				// call.
-				base.OnError(this.taskID, ex);
+				base.OnError(taskID, ex);
 			}
 		}
 	}

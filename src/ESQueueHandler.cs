@@ -104,6 +104,9 @@ namespace Torleren.Historian.TaskManager
                         }
                         catch { }
                     }
+
+                    // Each worker's own handle to the task manager queue is released with it.
+                    ((EventThread)objectsOnThread[i]).Dispose();
                 }
 
                 // The queue is closed only after the workers have been joined or aborted, so none

@@ -38,6 +38,8 @@ namespace Torleren.Historian.TaskManager
 			tmQueue.Formatter = new ActiveXMessageFormatter();
 
             this.esQueueHandler = esQueueHandler;
+            // Cleared here, before the thread runs, so a Stop that comes before Execute holds.
+            stopping = false;
 		}
 		#endregion
 
@@ -50,8 +52,6 @@ namespace Torleren.Historian.TaskManager
 			int threadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
 			string methodName = "Execute():ThreadID=" + threadID.ToString();
 			tracer.LogEvent(methodName, 1, "Execute called", TraceLevelEnum.Detailed);
-
-            stopping = false;
 
 			while (!stopping)
 			{

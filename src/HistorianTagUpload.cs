@@ -49,18 +49,20 @@ namespace Torleren.Historian.TaskManager
 
 			#region Checking Input
 
-			// OnError does not return early, so a null string still reaches RemoveProvider below.
 			if (connectionString == null)
 			{
 				OnError(taskID,new ArgumentNullException("connectionString"));
+				return;
 			}
 			if (connectionString == string.Empty)
 			{
 				OnError(taskID,new ArgumentException("connectionString can not be empty", "connectionString"));
+				return;
 			}
 			if (taskID <= 0)
 			{
 				OnError(taskID,new ArgumentException("taskID should be greater than zero", "taskID"));
+				return;
 			}
 
 			#endregion

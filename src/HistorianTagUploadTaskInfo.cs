@@ -173,12 +173,11 @@ namespace Torleren.Historian.TaskManager
 							da.Fill( dtLinkedProperty ) ;
 						}
 					}
-					catch
+					catch (Exception ex)
 					{
-						// A failed query is ignored when rows were already found; it is fatal only
-						// when the table is still empty.
-						if(dtLinkedProperty.Rows.Count==0)
-							throw( new InvalidOperationException(string.Format("Linked properties not found for Attribute ID: {0}" , sourceTags[i])));
+						// A failed query is fatal for any tag, so no tag's linked properties go
+						// missing from the table.
+						throw( new InvalidOperationException(string.Format("Linked properties not found for Attribute ID: {0}" , sourceTags[i]), ex));
 					}
 
 				}

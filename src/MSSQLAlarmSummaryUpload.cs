@@ -38,20 +38,26 @@ namespace Torleren.Historian.TaskManager
 			// check input parameters are valid
 			//---------------------------------------------------------
 			if (connectionString == null)
+			{
 				this.OnError(taskID, new ArgumentNullException("connectionString"));
+				return;
+			}
 
-			// OnError does not return or throw here as far as this method shows, so execution
-			// continues past a failed check into the try block, where a bad argument surfaces as a
-			// later exception.
 			if (connectionString == string.Empty)
+			{
 				this.OnError(taskID, 
 					new System.ArgumentException("connectionString can not be empty", 
 					"connectionString"));
+				return;
+			}
 
 			if (taskID <= 0)
+			{
 				this.OnError(taskID, 
 					new System.ArgumentException("taskID should be greater than zero", 
 					"taskID"));
+				return;
+			}
 
 
 			//---------------------------------------------------------
@@ -137,7 +143,7 @@ namespace Torleren.Historian.TaskManager
 
 			// FillSchema only reads column metadata, so no rows are fetched; the lookup below
 			// throws if the column name is absent from the result.
-			using (SqlDataAdapter ad = new SqlDataAdapter("Select " + columnName + " From " + tableName, cn))
+			using (SqlDataAdapter ad = new SqlDataAdapter("Select " + this.AddCommandQuotes(columnName, sqlFieldQuotePrefix, sqlFieldQuoteSuffix) + " From " + tableName, cn))
 				ad.FillSchema(tableSchema, SchemaType.Source);
 
 			return tableSchema.Columns[columnName].DataType;
@@ -227,11 +233,11 @@ namespace Torleren.Historian.TaskManager
 			{
 				cn.Open();
 			}
-			catch (System.Exception)
+			catch (System.Exception ex)
 			{
-				// The original exception is discarded and the message includes the whole
-				// connection string, credentials included.
-				throw new System.ArgumentException("Invalid connection string: " + ((this.destinationConnectionString == null) ? "NULL" : this.destinationConnectionString));
+				// The message shows the connection string with its password hidden; the cause is
+				// kept as the inner exception.
+				throw new System.ArgumentException("Invalid connection string: " + ((this.destinationConnectionString == null) ? "NULL" : hidePassword(this.destinationConnectionString)), ex);
 			}
 
 			return cn;

@@ -35,18 +35,26 @@ namespace Torleren.Historian.TaskManager
 			// check input parameters are valid
 			//---------------------------------------------------------
 			if (connectionString == null)
+			{
 				this.OnError(taskID, new ArgumentNullException("connectionString"));
+				return;
+			}
 
-			// OnError does not stop execution here, so later steps still run after a failed check.
 			if (connectionString == string.Empty)
+			{
 				this.OnError(taskID, 
 					new System.ArgumentException("connectionString can not be empty", 
 					"connectionString"));
+				return;
+			}
 
 			if (taskID <= 0)
+			{
 				this.OnError(taskID, 
 					new System.ArgumentException("taskID should be greater than zero", 
 					"taskID"));
+				return;
+			}
 
 
 			//---------------------------------------------------------
@@ -122,7 +130,7 @@ namespace Torleren.Historian.TaskManager
 		private Type getTimeTypeFromDestinationSchema(string tableName, string columnName, OleDbConnection cn)
 		{
 			DataTable tableSchema = new DataTable(tableName);
-			using (OleDbDataAdapter ad = new OleDbDataAdapter("Select " + columnName + " From " + tableName, cn))
+			using (OleDbDataAdapter ad = new OleDbDataAdapter("Select " + this.AddCommandQuotes(columnName, oracleFieldQuotePrefix, oracleFieldQuoteSuffix) + " From " + tableName, cn))
 				ad.FillSchema(tableSchema, SchemaType.Source);
 
 			return tableSchema.Columns[columnName].DataType;
@@ -191,9 +199,9 @@ namespace Torleren.Historian.TaskManager
 		{
 			string cnStr = destinationConnectionString;
 
-			// if not specified, then set native ODBC connection
+			// if not specified, then use the Oracle OLE DB provider
 			if (cnStr.IndexOf("Provider=") == -1)
-				cnStr = "Provider=SQLNCLI11;" + cnStr;
+				cnStr = "Provider=OraOLEDB.Oracle;" + cnStr;
 
 			this.connectionString = cnStr;
 		}

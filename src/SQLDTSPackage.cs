@@ -47,14 +47,17 @@ namespace Torleren.Historian.TaskManager
 				if (connString == null)
 				{
 					OnError(taskID, new ArgumentNullException("connString"));
+					return;
 				}
 				if (connString == String.Empty)
 				{
 					OnError(taskID, new ArgumentException("connString can not be empty","connString"));
+					return;
 				}
 				if (taskID <= 0)
 				{
 					OnError(taskID, new ArgumentException("taskID should be greater than zero","taskID"));
+					return;
 				}
 
 				this.connectionString = connString;

@@ -51,14 +51,17 @@ namespace Torleren.Historian.TaskManager
 				if (connString == null)
 				{
 					OnError(taskID, new ArgumentNullException("connString"));
+					return;
 				}
 				if (connString == string.Empty)
 				{
 					OnError(taskID, new ArgumentException("connString can not be empty","connString"));
+					return;
 				}
 				if (taskID <= 0)
 				{
 					OnError(taskID, new ArgumentException("taskID should be greater than zero","taskID"));
+					return;
 				}
 
 				OnStart(taskID);
@@ -67,7 +70,8 @@ namespace Torleren.Historian.TaskManager
 				this.taskID = taskID;
 
 				// Create the message.
-				MailMessage message = new MailMessage();
+				// Disposed when the try block is left, sent or not, which closes the attached files.
+				using MailMessage message = new MailMessage();
 
 				if (task.FromLine != null && task.FromLine.Length > 0)
 				{
@@ -92,8 +96,8 @@ namespace Torleren.Historian.TaskManager
 					}
 					foreach (string toline in task.RecipientTo)
 					{
-						// MailAddressCollection.Add parses each entry, and an empty entry left by
-						// a trailing ';' throws.
+						// MailAddressCollection.Add parses each entry; empty entries were dropped
+						// when the line was split.
 						message.To.Add(toline);
 					}
 				}
@@ -138,16 +142,14 @@ namespace Torleren.Historian.TaskManager
 				}
 
 				// Send the message.
-				SmtpClient client = new SmtpClient(task.SmtpServer);
+				using SmtpClient client = new SmtpClient(task.SmtpServer);
 				client.Send(message);
 
 				OnSuccess(taskID);
 			}
 			catch (Exception ex)
 			{
-				// this.taskID is set only after SendEmailTaskInfo loads. An earlier failure
-				// reports the previous call's id, or 0.
-				base.OnError(this.taskID, ex);
+				base.OnError(taskID, ex);
 			}
 		}
 	}

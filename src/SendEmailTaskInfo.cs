@@ -236,13 +236,13 @@ namespace Torleren.Historian.TaskManager
 						case "ToLine":
 							if (val != null && val.Trim().Length > 0)
 							{
-								this.recipientsTo = val.Split(';');
+								this.recipientsTo = val.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 							}
 							break;
 						case "CCLine":
 							if (val != null && val.Trim().Length > 0)
 							{
-								this.recipientsCc = val.Split(';');
+								this.recipientsCc = val.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 							}
 							break;
 						case "Subject":
@@ -254,9 +254,8 @@ namespace Torleren.Historian.TaskManager
 						case "FileAttachments":
 							if (val != null && val.Trim().Length > 0)
 							{
-								// Attachment paths are split the same way, so a trailing ';'
-								// produces an empty path.
-								this.fileAttachments = val.Split(';');
+								// Attachment paths are split the same way, without empty entries.
+								this.fileAttachments = val.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 							}
 							break;
 						default:

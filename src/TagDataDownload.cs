@@ -59,18 +59,26 @@ namespace Torleren.Historian.TaskManager
             // check input parameters are valid
             //---------------------------------------------------------
             if (connectionString == null)
+            {
                 this.OnError(taskID, new ArgumentNullException("connectionString"));
+                return;
+            }
 
-            // OnError does not stop execution, so a bad argument fails later inside the try block.
             if (connectionString == string.Empty)
+            {
                 this.OnError(taskID,
                     new ArgumentException("connectionString can not be empty",
                     "connectionString"));
+                return;
+            }
 
             if (taskID <= 0)
+            {
                 this.OnError(taskID,
                     new ArgumentException("taskID should be greater than zero",
                     "taskID"));
+                return;
+            }
 
 
             //---------------------------------------------------------
@@ -259,9 +267,9 @@ namespace Torleren.Historian.TaskManager
                     for (int dc = 0; dc < atDestinationColumns.Length; dc++)
                     {
                         // In this mode every tag in the column's list gets the same row's value,
-                        // so the last row read wins for each tag; a column whose value list was
-                        // null makes Value.Length throw.
-                        for (int dcrc = 0; dcrc < atDestinationColumns[dc].Value.Length; dcrc++)
+                        // so the last row read wins for each tag; a column without a value list
+                        // has a RowCount of 0 and is skipped.
+                        for (int dcrc = 0; dcrc < atDestinationColumns[dc].RowCount; dcrc++)
                         {
                             //------------------------------------
                             // Get destination connection string

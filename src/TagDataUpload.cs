@@ -51,16 +51,22 @@ namespace Torleren.Historian.TaskManager
 
             //parameter validation
             if (connectionString == null)
+            {
                 OnError(taskID, new ArgumentNullException("connectionString"));
+                return;
+            }
             
-            // These checks report through OnError but do not return, so execution continues with
-            // the bad argument and a later step throws again, which the catch block reports as a
-            // second error.
             if (connectionString == string.Empty)
+            {
                 OnError(taskID, new ArgumentException("connectionString can not be empty", "connectionString"));
+                return;
+            }
 
             if (taskID <= 0)
+            {
                 OnError(taskID, new ArgumentException("taskID should be greater than zero", "taskID"));
+                return;
+            }
 
             this.connectionString = connectionString;
             this.taskID = taskID;

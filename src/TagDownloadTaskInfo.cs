@@ -254,9 +254,8 @@ namespace Torleren.Historian.TaskManager
 
             try
             {
-                // A null field throws on Length or Equals and lands in the catch, so null and
-                // empty are both reported as missing.
-                if (sourceConnectionString == string.Empty)
+                // Null and empty are both reported as missing.
+                if (String.IsNullOrEmpty(sourceConnectionString))
                     misingProperties = "sourceConnectionString,";
             }
             catch
@@ -266,7 +265,7 @@ namespace Torleren.Historian.TaskManager
 
             try
             {
-                if (sourceTableName == string.Empty)
+                if (String.IsNullOrEmpty(sourceTableName))
                     misingProperties += "sourceTableName,";
             }
             catch

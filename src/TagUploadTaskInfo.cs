@@ -189,7 +189,7 @@ namespace Torleren.Historian.TaskManager
             try
             {
                 // Only the name is checked; the id stays 0 when the property is absent.
-                if (sourceDataSourceName == string.Empty)
+                if (String.IsNullOrEmpty(sourceDataSourceName))
                     misingProperties = "sourceDataSourceID,";
             }
             catch

@@ -42,11 +42,14 @@ namespace Torleren.Historian.TaskManager {
 		protected const string customTask_ActiveXScript = "DTSActiveScriptTask";
 
 		/// <summary>
-		/// Shared by every task in the process and guarded by locking on the object itself. It is
-		/// replaced when the active server changes, so two threads may lock different instances
-		/// during a switch.
+		/// Shared by every task in the process. It is replaced when the active server changes, so it
+		/// is guarded by torlerenConnectionLock, not by locking on the object itself.
 		/// </summary>
 		private static OleDbConnection connectionOleDbTorleren = new OleDbConnection("");
+		/// <summary>
+		/// Held by a lookup from choosing the shared connection until its query has run.
+		/// </summary>
+		private static readonly object torlerenConnectionLock = new object();
 		/// <summary>
 		/// The composite-resolved string the shared connection was built from. A lookup that
 		/// resolves a different active string makes the shared connection be disposed and rebuilt.
@@ -260,7 +263,7 @@ namespace Torleren.Historian.TaskManager {
 				expressionValue = expression;
 			}
 
-			tracer.LogEvent(tracerSource, 2, "expressionValue=" + expressionValue.ToString(), TraceLevelEnum.Detail);
+			tracer.LogEvent(tracerSource, 2, "expressionValue=" + expressionValue, TraceLevelEnum.Detail);
 
 			return (expressionValue);
 		}
@@ -374,9 +377,9 @@ namespace Torleren.Historian.TaskManager {
 			string outString = null;
 
 			// An unknown name throws UndefinedP2BVariableException. A known name is evaluated and
-			// its result converted to text.
+			// its result converted to text; a result of nothing throws InvalidExpressionException.
 			if (p2bVariables.ContainsKey(p2bVariableName)) {
-				outString = EvaluateExpression((string) p2bVariables[p2bVariableName], connectionString).ToString();
+				outString = EvaluateExpression((string) p2bVariables[p2bVariableName], connectionString)?.ToString();
 				if (outString==null) {
 					throw new InvalidExpressionException((string) p2bVariables[p2bVariableName]);
 				}
@@ -403,8 +406,8 @@ namespace Torleren.Historian.TaskManager {
 			}
 
 			string dsLookUp = expression.Substring(p2BDSLookupToken.Length + 1);
-			// Strips every trailing ')', so a query that ends in its own ')' loses it as well.
-			dsLookUp = dsLookUp.TrimEnd(new char[] {')'}).Trim();
+			// Only the closing ')' of the lookup is stripped, so a query may end in its own ')'.
+			dsLookUp = dsLookUp.Substring(0, dsLookUp.Length - 1).Trim();
 
 			int pos = dsLookUp.IndexOf(',');
 			if (pos<0) {
@@ -442,7 +445,7 @@ namespace Torleren.Historian.TaskManager {
 			}
 		}
 
-		private static string hidePassword(string connectionString) {
+		protected static string hidePassword(string connectionString) {
 			if (connectionString == null) {
 				return (connectionString);
 			}
@@ -465,6 +468,7 @@ namespace Torleren.Historian.TaskManager {
 			OleDbDataAdapter da = null;
 			DataSet ds = null;
 			bool closeConnection = false;
+			bool torlerenLockTaken = false;
 
 		    try {
 			    // Control-system sources reuse the one shared connection, which follows the active
@@ -477,21 +481,22 @@ namespace Torleren.Historian.TaskManager {
 				    // if so close/dispose the former dsn connection and 
 				    // create a connection to the new active connection
 
-				    lock (connectionOleDbTorleren) {
-					    activeConnectionString = GetActiveTorlerenConnection(connectionString, dataSourceName); 
-					    tracer.LogEvent(tracerSource, 1, "Active connection string:\n" + hidePassword(activeConnectionString)
-						    + "\ncurrentTorlerenConnectionString:\n" + hidePassword(currentTorlerenConnectionString)
-						    + "\nconnectionOleDbTorleren.ConnectionString:\n" + hidePassword(connectionOleDbTorleren.ConnectionString), TraceLevelEnum.Detail);
+				    // Held until the query below has run, so no other task uses or replaces the shared
+				    // connection meanwhile; released in finally.
+				    System.Threading.Monitor.Enter(torlerenConnectionLock, ref torlerenLockTaken);
+				    activeConnectionString = GetActiveTorlerenConnection(connectionString, dataSourceName); 
+				    tracer.LogEvent(tracerSource, 1, "Active connection string:\n" + hidePassword(activeConnectionString)
+					    + "\ncurrentTorlerenConnectionString:\n" + hidePassword(currentTorlerenConnectionString)
+					    + "\nconnectionOleDbTorleren.ConnectionString:\n" + hidePassword(connectionOleDbTorleren.ConnectionString), TraceLevelEnum.Detail);
 				    
-					    if(currentTorlerenConnectionString != activeConnectionString) {
-						    tracer.LogEvent(tracerSource, 2, "A new active control system data source found. Trying to close/dispose the existing Torleren OLE DB connection and create a new Torleren OLE DB connection", TraceLevelEnum.Detail);
-						    
-						    connectionOleDbTorleren.Dispose();
-						    connectionOleDbTorleren = new OleDbConnection(activeConnectionString);
-						    currentTorlerenConnectionString = activeConnectionString;
+				    if(currentTorlerenConnectionString != activeConnectionString) {
+					    tracer.LogEvent(tracerSource, 2, "A new active control system data source found. Trying to close/dispose the existing Torleren OLE DB connection and create a new Torleren OLE DB connection", TraceLevelEnum.Detail);
+					    
+					    connectionOleDbTorleren.Dispose();
+					    connectionOleDbTorleren = new OleDbConnection(activeConnectionString);
+					    currentTorlerenConnectionString = activeConnectionString;
 
-						    tracer.LogEvent(tracerSource, 3, "Found a new active control system data source, a new connectionOleDbTorleren object was created.\nconnectionOleDbTorleren.ConnectionString=\n" + hidePassword(connectionOleDbTorleren.ConnectionString), TraceLevelEnum.Detail);
-					    }
+					    tracer.LogEvent(tracerSource, 3, "Found a new active control system data source, a new connectionOleDbTorleren object was created.\nconnectionOleDbTorleren.ConnectionString=\n" + hidePassword(connectionOleDbTorleren.ConnectionString), TraceLevelEnum.Detail);
 				    }
 					
 				    cnn = connectionOleDbTorleren;
@@ -533,6 +538,9 @@ namespace Torleren.Historian.TaskManager {
 				tracer.LogEvent(tracerSource, 6, Properties.Resources.Exceptions + Environment.NewLine +  e.ToString() + Environment.NewLine + (e.InnerException != null ? e.InnerException.ToString() : String.Empty), TraceLevelEnum.Low);
 				throw (new ArgumentException(expressionP2BDSLookupErrorString, "query", e));
 		    } finally {
+				if (torlerenLockTaken) {
+					System.Threading.Monitor.Exit(torlerenConnectionLock);
+				}
 				if (closeConnection && cnn!=null) {
 					cnn.Close();
 					cnn.Dispose();

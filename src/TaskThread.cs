@@ -32,6 +32,8 @@ namespace Torleren.Historian.TaskManager
             ((IScriptControl)scriptControl).AllowUI = false;
 
             taskTrigger = new TaskTrigger(scriptControl, tmQueueHandler);
+            // Cleared here, before the thread runs, so a Stop that comes before Execute holds.
+            stopping = false;
         }
 
         public override void Execute()
@@ -39,8 +41,6 @@ namespace Torleren.Historian.TaskManager
             int tid = System.Threading.Thread.CurrentThread.ManagedThreadId;
             string methodName = "Execute():ThreadID=" + tid.ToString();
             tracer.LogEvent(methodName, 1, "Execute called", TraceLevelEnum.diagnostic);
-
-            stopping = false;
 
             while (stopping == false)
             {

@@ -37,6 +37,7 @@ namespace Torleren.Historian.TaskManager
 		internal void SetTaskCalled()
 		{
 			taskCalled = DateTime.Now;
+			executionStart = DateTime.MinValue;
 		}
 
 		internal void SetStart()
@@ -51,8 +52,8 @@ namespace Torleren.Historian.TaskManager
 		
 		internal int CreateTaskHistoryEntry(bool success, string errorMessage)
 		{
-			// End time is taken when the history entry is written. The start time stays at its
-			// default when SetStart was never called.
+			// End time is taken when the history entry is written. The start time is written as
+			// null when SetStart was not called for this run.
 			executionEnd = DateTime.Now;
 
 			try
@@ -67,7 +68,7 @@ namespace Torleren.Historian.TaskManager
 				
 						command.Parameters.AddWithValue("@taskID", taskID);
 						command.Parameters.AddWithValue("@taskCalled", taskCalled);
-						command.Parameters.AddWithValue("@executionStart", executionStart);
+						command.Parameters.AddWithValue("@executionStart", (executionStart == DateTime.MinValue) ? (object)DBNull.Value : executionStart);
 						command.Parameters.AddWithValue("@executionEnd", executionEnd);
 						command.Parameters.AddWithValue("@success", success);
 						

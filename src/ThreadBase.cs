@@ -17,7 +17,7 @@ namespace Torleren.Historian.TaskManager
 		protected MessageQueue queue;
         protected Tracer tracer;
         /// <summary>
-        /// Starts true so a handler reads as "not running" until Start clears it.
+        /// Starts true; a worker clears it when it is created, before its thread runs.
         /// </summary>
         protected bool stopping = true;
 

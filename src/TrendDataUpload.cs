@@ -45,16 +45,19 @@ namespace Torleren.Historian.TaskManager
       if (connectionString == null)
       {
         this.OnError(taskID, new ArgumentNullException("connectionString"));
+        return;
       }
 
       if (connectionString == string.Empty)
       {
         this.OnError(taskID, new ArgumentException("connectionString can not be empty", "connectionString"));
+        return;
       }
 
       if (taskID <= 0)
       {
         this.OnError(taskID, new ArgumentException("taskID should be greater than zero", "taskID"));
+        return;
       }
 
       this.connectionString = connectionString;

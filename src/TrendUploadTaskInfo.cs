@@ -356,7 +356,7 @@ namespace Torleren.Historian.TaskManager
 
       try
       {
-        if (this.sourceDataSourceName == string.Empty)
+        if (String.IsNullOrEmpty(this.sourceDataSourceName))
         {
           message = "sourceDataSourceID,";
         }

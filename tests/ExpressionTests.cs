@@ -34,8 +34,10 @@ namespace Torleren.Historian.TaskManager.Tests
 			Assert.Throws<ArgumentException>(() => task.EvaluateExpression("  ", WorkingFolder.ConnectionString));
 		}
 
-		[Fact]
-		public void UndefinedVariableFailsTheTask()
+		[Theory]
+		[InlineData(null, "UndefinedP2BVariableException: Variable 'unit' undefined.")]
+		[InlineData("Empty", "InvalidExpressionException: Expression invalid: 'Empty'.")]
+		public void UndefinedOrEmptyVariableFailsTheTask(string unit, string error)
 		{
 			using (WorkingFolder folder = new WorkingFolder())
 			{
@@ -45,10 +47,11 @@ namespace Torleren.Historian.TaskManager.Tests
 				folder.Execute("reports.db", "CREATE TABLE Settings (Unit nvarchar(10), Setpoint float); INSERT INTO Settings VALUES ('U1', 50)");
 				folder.AddTask(1, TaskType.DownloadSCADATagData, "SourceDataSourceID", "2", "SourceTableID", "1", "SourceColumns", "Setpoint",
 					"SourceColumnTypes", "5", "Where", "Unit = P2BVariable(\"unit\")", "DestinationDataSourceID", "1",
-					"DestinationColumns", "SP", "DestinationColumnTypes", "1", "DestinationColumnValues", "TIC1.SP");
+					"DestinationColumns", "SP", "DestinationColumnTypes", "1", "DestinationColumnValues", "TIC1.SP",
+					unit == null ? "P2BVariable(\"other\")" : "P2BVariable(\"unit\")", unit ?? "1");
 
 				Assert.False(folder.RunTask(1));
-				Assert.Contains("UndefinedP2BVariableException: Variable 'unit' undefined.", folder.History(1));
+				Assert.Contains(error, folder.History(1));
 			}
 		}
 
@@ -62,6 +65,7 @@ namespace Torleren.Historian.TaskManager.Tests
 				Task task = newTask();
 
 				Assert.Equal(80.5, task.EvaluateExpression("P2BDSLOOKUP(5, \"SELECT Value FROM Limits WHERE Name = 'high'\")", WorkingFolder.ConnectionString));
+				Assert.Equal(80.5, task.EvaluateExpression("P2BDSLOOKUP(5, SELECT Value FROM Limits WHERE Name IN ('high'))", WorkingFolder.ConnectionString));
 				Assert.Throws<ArgumentException>(() => task.EvaluateExpression("P2BDSLOOKUP(5, \"SELECT Value FROM Limits\")", WorkingFolder.ConnectionString));
 				Assert.Throws<ArgumentException>(() => task.EvaluateExpression("P2BDSLOOKUP(6, \"SELECT 1\")", WorkingFolder.ConnectionString));
 			}

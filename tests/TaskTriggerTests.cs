@@ -17,8 +17,8 @@ namespace Torleren.Historian.TaskManager.Tests
 		{
 			using (WorkingFolder folder = new WorkingFolder())
 			{
-				folder.AddScriptTask(1, "function Main() { return 'P2BVariable(\"day\")'.indexOf('2024') >= 0 ? 0 : 1; }",
-					"P2BVariable(\"day\")", "DateSerial(2024, 2, 29)");
+				folder.AddScriptTask(1, "function Main() { return 'P2BVariable(\"day\")'.indexOf('2024') >= 0 && 'P2BVariable(\"none\")' == '' ? 0 : 1; }",
+					"P2BVariable(\"day\")", "DateSerial(2024, 2, 29)", "P2BVariable(\"none\")", "Empty");
 
 				Assert.True(folder.RunTask(1));
 				Assert.Equal("1|", folder.History(1));
@@ -34,6 +34,8 @@ namespace Torleren.Historian.TaskManager.Tests
 			{
 				folder.AddScriptTask(1, "function Main() { return 0; }");
 				folder.AddScriptTask(2, script);
+				// The started event of task 2 cannot be queued without the event service's queue.
+				folder.Execute("historian.db", "INSERT INTO tb_Events (ID, Name, Enabled) VALUES (10, 'a', 1); INSERT INTO tb_TaskEvents VALUES (2, 10, 1)");
 				TaskTrigger trigger = new TaskTrigger(new Torleren.TorlerenSCADA.Reports.Interop.ScriptControlClass(),
 					new TMQueueHandler(new Torleren.Historian.Licensing.LicensingManager()));
 
@@ -41,6 +43,25 @@ namespace Torleren.Historian.TaskManager.Tests
 				Assert.False(trigger.ExecuteTask(2));
 				Assert.StartsWith("0|", folder.History(2));
 				Assert.Contains(error, folder.History(2));
+				Assert.Equal(1L, folder.Scalar("historian.db", "SELECT count(*) FROM tb_TaskHistory WHERE ExecutionStart IS NULL AND TaskID = 2"));
+			}
+		}
+
+		[Theory]
+		[InlineData(TaskType.ActiveXScript)]
+		[InlineData(TaskType.SendEmail)]
+		public void TaskWhosePropertiesFailToLoadReportsItsOwnID(TaskType type)
+		{
+			using (WorkingFolder folder = new WorkingFolder())
+			{
+				folder.AddTask(3, type);
+				Task task = type == TaskType.ActiveXScript ? new ActiveXTask(new Torleren.TorlerenSCADA.Reports.Interop.ScriptControlClass()) :
+					new SendEmailTask(new Torleren.TorlerenSCADA.Reports.Interop.ScriptControlClass());
+				int erroredID = 0;
+				task.TaskErrored += (id, ex) => erroredID = id;
+
+				task.Execute(WorkingFolder.ConnectionString, 3);
+				Assert.Equal(3, erroredID);
 			}
 		}
 
@@ -126,6 +147,8 @@ namespace Torleren.Historian.TaskManager.Tests
 				Assert.Contains("The figures are attached.", mail);
 				Assert.Contains("name=report.txt", mail);
 				Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("figures")), mail);
+				// The attached file is closed once the message is sent.
+				new FileStream("report.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 			}
 		}
 

@@ -51,19 +51,20 @@ namespace Torleren.Historian.TaskManager.Tests
 		}
 
 		[Theory]
-		[InlineData("datetime")]
-		[InlineData("nvarchar(30)")]
-		public void AlarmUploadToSqlServerAddsTheWindowsAlarmsThenUpdatesThem(string timeType)
+		[InlineData("OnTime", "datetime")]
+		[InlineData("OnTime", "nvarchar(30)")]
+		[InlineData("On Time", "datetime")]
+		public void AlarmUploadToSqlServerAddsTheWindowsAlarmsThenUpdatesThem(string timeColumn, string timeType)
 		{
 			using (WorkingFolder folder = newFolder())
 			{
-				folder.Execute("reports.db", "CREATE TABLE Alarms (AlarmTag nvarchar(50), OnTime " + timeType + ", Description nvarchar(100), State int, " +
-					"PRIMARY KEY (AlarmTag, OnTime))");
+				folder.Execute("reports.db", "CREATE TABLE Alarms (AlarmTag nvarchar(50), [" + timeColumn + "] " + timeType + ", Description nvarchar(100), State int, " +
+					"PRIMARY KEY (AlarmTag, [" + timeColumn + "]))");
 				addAlarm(folder, "TIC1", "2024-03-01 10:00:00.000", "High");
 				addAlarm(folder, "TIC2", "2024-03-01 11:00:00.000", "Low");
 				addAlarm(folder, "TIC1", "2024-03-05 10:00:00.000", "Later");
 				folder.AddTask(1, TaskType.UploadSCADAAlarm, "SourceDataSourceID", "1", "DestinationDataSourceID", "2", "DestinationTableID", "1",
-					"SourceColumns", "Tag|OnDateTime|Desc|SumState", "DestinationColumns", "AlarmTag|OnTime|Description|State",
+					"SourceColumns", "Tag|OnDateTime|Desc|SumState", "DestinationColumns", "AlarmTag|" + timeColumn + "|Description|State",
 					"P2BVariable(\"StartDateTime\")", window, "P2BVariable(\"EndDateTime\")", windowEnd);
 
 				Assert.True(folder.RunTask(1));
@@ -71,7 +72,24 @@ namespace Torleren.Historian.TaskManager.Tests
 				Assert.True(folder.RunTask(1));
 
 				Assert.Equal("TIC1 " + local("2024-03-01 10:00:00") + " Very high 1, TIC2 " + local("2024-03-01 11:00:00") + " Low 1",
-					folder.Scalar("reports.db", "SELECT group_concat(AlarmTag || ' ' || OnTime || ' ' || Description || ' ' || State, ', ') FROM Alarms"));
+					folder.Scalar("reports.db", "SELECT group_concat(AlarmTag || ' ' || [" + timeColumn + "] || ' ' || Description || ' ' || State, ', ') FROM Alarms"));
+			}
+		}
+
+		[Fact]
+		public void AlarmUploadToAnUnreachableDestinationFailsWithoutShowingItsPassword()
+		{
+			using (WorkingFolder folder = newFolder())
+			{
+				folder.Execute("historian.db", "UPDATE tb_DataSources SET ConnectionString = 'Data Source=absent/reports.db;User ID=sa;Password=Secret42' WHERE ID = 2");
+				folder.AddTask(1, TaskType.UploadSCADAAlarm, "SourceDataSourceID", "1", "DestinationDataSourceID", "2", "DestinationTableID", "1",
+					"SourceColumns", "Tag|OnDateTime", "DestinationColumns", "AlarmTag|OnTime",
+					"P2BVariable(\"StartDateTime\")", window, "P2BVariable(\"EndDateTime\")", windowEnd);
+
+				Assert.False(folder.RunTask(1));
+				Assert.Contains("Invalid connection string: Data Source=absent/reports.db;User ID=sa;Password=*****", folder.History(1));
+				Assert.Contains("unable to open database file", folder.History(1));
+				Assert.DoesNotContain("Secret42", folder.History(1));
 			}
 		}
 
@@ -119,8 +137,10 @@ namespace Torleren.Historian.TaskManager.Tests
 			}
 		}
 
-		[Fact]
-		public void TagDownloadWritesTheFilteredSourceValuesToTheHistorian()
+		[Theory]
+		[InlineData("TIC1.SP;TIC2.SP|TIC1.MODE;TIC2.MODE", "TIC1.MODE=MAN TIC1.SP=60 TIC2.MODE=MAN TIC2.SP=60")]
+		[InlineData("TIC1.SP;TIC2.SP", "TIC1.SP=60 TIC2.SP=60")]
+		public void TagDownloadWritesTheFilteredSourceValuesToTheHistorian(string destinationValues, string tags)
 		{
 			using (WorkingFolder folder = newFolder())
 			{
@@ -129,11 +149,29 @@ namespace Torleren.Historian.TaskManager.Tests
 				folder.AddTask(1, TaskType.DownloadSCADATagData, "SourceDataSourceID", "2", "SourceTableID", "6", "SourceColumns", "Setpoint|Mode",
 					"SourceColumnTypes", "5|5", "Where", "Unit = P2BVariable(\"unit\")", "P2BVariable(\"unit\")", "\"'U1'\"",
 					"DestinationDataSourceID", "1", "DestinationColumns", "SP|MD", "DestinationColumnTypes", "1|1",
-					"DestinationColumnValues", "TIC1.SP;TIC2.SP|TIC1.MODE;TIC2.MODE");
+					"DestinationColumnValues", destinationValues);
 
 				Assert.True(folder.RunTask(1));
-				Assert.Equal("TIC1.MODE=MAN TIC1.SP=60 TIC2.MODE=MAN TIC2.SP=60",
+				Assert.Equal(tags,
 					folder.Scalar("historian.db", "SELECT group_concat(TagName || '=' || Value, ' ') FROM (SELECT * FROM hs_TagValues WHERE DataSource = 'Plant' ORDER BY TagName)"));
+			}
+		}
+
+		[Theory]
+		[InlineData(TaskType.UploadSCADATagData, "sourceDataSourceID")]
+		[InlineData(TaskType.UploadSCADATrends, "sourceDataSourceID")]
+		[InlineData(TaskType.DownloadSCADATagData, "sourceConnectionString,sourceTableName")]
+		public void TransferTaskWithoutItsSourceReportsTheMissingProperties(TaskType type, string missing)
+		{
+			using (WorkingFolder folder = newFolder())
+			{
+				folder.AddTask(1, type, "SourceColumns", "Tag", "SourceColumnTypes", "4", "SourceColumnValues", "Tag", "SourceTags", "TIC1",
+					"P2BVariable(\"StartDateTime\")", window, "P2BVariable(\"EndDateTime\")", windowEnd, "P2BVariable(\"SamplePeriod\")", "1m",
+					"DestinationDataSourceID", "2", "DestinationTableID", "3", "DestinationColumns", "TagName", "DestinationColumnTypes", "1",
+					"DestinationColumnValues", "TIC1.SP");
+
+				Assert.False(folder.RunTask(1));
+				Assert.Contains(missing + " property is missing or empty for task id: 1", folder.History(1));
 			}
 		}
 

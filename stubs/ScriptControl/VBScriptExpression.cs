@@ -1,5 +1,5 @@
 // Stand-in for the VBScript engine of the Windows script control: evaluates the subset of VBScript
-// expressions that the tasks use: numbers, "strings", #date# literals, Now, Date, Time,
+// expressions that the tasks use: numbers, "strings", #date# literals, Empty, Now, Date, Time,
 // DateAdd(interval, n, date), DateSerial, TimeSerial, CDate, + - * / (a date plus or minus a number
 // moves it by days), & joining text, and parentheses. Anything else raises an error; other
 // VBScript needs the real engine.
@@ -29,7 +29,7 @@ namespace Torleren.TorlerenSCADA.Reports.Interop
 		}
 
 		/// <summary>
-		/// The value of the expression: an int, a double, a string or a DateTime.
+		/// The value of the expression: an int, a double, a string, a DateTime, or null for Empty.
 		/// </summary>
 		internal static object Evaluate(string expression)
 		{
@@ -167,6 +167,8 @@ namespace Torleren.TorlerenSCADA.Reports.Interop
 		{
 			switch (name.ToUpperInvariant())
 			{
+				case "EMPTY":
+					return null;
 				case "NOW":
 					return DateTime.Now;
 				case "DATE":
