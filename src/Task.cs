@@ -92,7 +92,7 @@ namespace Torleren.Historian.TaskManager {
 
 		public Task(ScriptControl scriptControl) {
 			this.tracer = new Tracer(GetType());
-			this.tracer.RegistrySection = "Task Manager";
+			this.tracer.RegistrySection = Constants.TASK_MANAGER;
 			this.scriptControl = scriptControl;
 		}
 

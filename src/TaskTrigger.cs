@@ -36,7 +36,7 @@ namespace Torleren.Historian.TaskManager
             this.tmQueueHandler = tmQueueHandler;
 
 			tracer = new Tracer(this.GetType());
-			tracer.RegistrySection = "Task Manager";
+			tracer.RegistrySection = Constants.TASK_MANAGER;
 		}
 		
 		public bool ExecuteTask(int taskID)

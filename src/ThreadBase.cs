@@ -38,7 +38,7 @@ namespace Torleren.Historian.TaskManager
 
 			this.queue = queue;
             this.tracer = new Tracer(GetType());
-            tracer.RegistrySection = "Task Manager";
+            tracer.RegistrySection = Constants.TASK_MANAGER;
         }
         
         #region Abstract Methods
