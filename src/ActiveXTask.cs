@@ -114,7 +114,7 @@ namespace Torleren.Historian.TaskManager
 				// reports it as an error. 0 means success; any other value, for example 3, fails
 				// the task with that number in the message.
 				javaReturn = Convert.ToInt32(returnValue);
-				if (javaReturn == (Int32) 0)
+				if (javaReturn == 0)
 				{
 					OnSuccess(taskID);
 				}

@@ -10,7 +10,6 @@ namespace Torleren.Historian.TaskManager {
 	using Torleren.Historian.Utilities;
 	using Torleren.Historian.Historian;
 
-	using Torleren.Historian.TaskManager;
 
 	[Guid("651B2C92-1F4A-300E-AC67-44FB0BF45B5F")]
 	public abstract class AlarmSummaryUpload : Task {
@@ -26,11 +25,9 @@ namespace Torleren.Historian.TaskManager {
 		/// </summary>
 		protected System.Data.DataTable GetAlarmSummaryData(string datasource, DateTime fromTime, DateTime toTime, System.Type timeType) {
 
-			IHistorian historian = Torleren.Historian.HistorianConnector.Remote.GetHistorian();			
+			IHistorian historian = Remote.GetHistorian();
 			TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(toTime);
-			var alarmTable = historian.ReadSummaryAlarm(datasource, fromTime.ToUniversalTime(), toTime.ToUniversalTime(), timeType, utcOffset);
-			historian = null;
-			return alarmTable;
+			return historian.ReadSummaryAlarm(datasource, fromTime.ToUniversalTime(), toTime.ToUniversalTime(), timeType, utcOffset);
 		}
 	}
 }

@@ -93,8 +93,7 @@ namespace Torleren.Historian.TaskManager
 				}
 				catch(MessageQueueException msgEx)
 				{
-					MessageQueueErrorCode ecode = msgEx.MessageQueueErrorCode; 
-					switch(ecode)
+					switch(msgEx.MessageQueueErrorCode)
 					{
 						// A timeout only means the queue stayed empty for 2 seconds; the loop
 						// polls again without logging.
@@ -203,8 +202,6 @@ namespace Torleren.Historian.TaskManager
 			{
                 tracer.LogEvent(methodName, 4, ex.ToString(), TraceLevelEnum.Normal);
 			}
-
-			return;
 		}
 
 		/// <summary>

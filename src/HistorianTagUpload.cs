@@ -84,7 +84,7 @@ namespace Torleren.Historian.TaskManager
                 DateTime endTime = (DateTime)EvaluateExpression(taskInfo.EndDateTime, taskInfo.ConnectionString);
                 // The duration is in seconds; a duration of 2.5 gives 25,000,000 ticks. Zero
                 // selects raw reads in getSourceTable.
-                long samplingInterval = (long)(EvaluateDurationString(taskInfo.SamplePeriod, taskInfo.ConnectionString) * (double)TimeSpan.TicksPerSecond);
+                long samplingInterval = (long)(EvaluateDurationString(taskInfo.SamplePeriod, taskInfo.ConnectionString) * TimeSpan.TicksPerSecond);
 
                 #region Open a connection to Destination Data source
                 using (OleDbConnection destinationConnection = createConnection())

@@ -177,15 +177,13 @@ namespace Torleren.Historian.TaskManager
 						SqlDateTime t = new SqlDateTime((DateTime)dr["OnDateTime"]);
 						dr["OnDateTime"] = t.Value;
 					}
-					object mini = sourceDataTable.Compute("Min(OnDateTime)", "");
-					fromTime = (DateTime)mini;
+					fromTime = (DateTime)sourceDataTable.Compute("Min(OnDateTime)", "");
 				}
 				else
 				{
-					object mini = sourceDataTable.Compute("Min(OnDateTime)", "");
 					// A string time column relies on the minimum string also being the earliest
 					// time, which holds only for a sortable fixed-width format.
-					fromTime = DateTime.Parse((string)mini);
+					fromTime = DateTime.Parse((string)sourceDataTable.Compute("Min(OnDateTime)", ""));
 				}
 
 

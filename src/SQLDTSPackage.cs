@@ -1,6 +1,7 @@
 using System;
-using Microsoft.Win32;
 using System.Runtime.InteropServices;
+using Torleren.TorlerenSCADA.Reports.Interop;
+using Torleren.TorlerenSCADA.Reports.Interop.DTS;
 
 namespace Torleren.Historian.TaskManager
 {
@@ -10,7 +11,7 @@ namespace Torleren.Historian.TaskManager
 	[Guid("6C36FE83-56B8-3478-9510-F00F62DFF375")] 
 	public class SQLDTSPackage : Task
 	{
-        private Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2 package;
+        private Package2 package;
 
         private int taskID;
 
@@ -18,13 +19,13 @@ namespace Torleren.Historian.TaskManager
 		/// Constructor to create an instance
 		/// </summary>
 		/// <param name="scriptControl">Script control used to evaluate expressions</param>
-		public SQLDTSPackage(Torleren.TorlerenSCADA.Reports.Interop.ScriptControl scriptControl) : base(scriptControl)
+		public SQLDTSPackage(ScriptControl scriptControl) : base(scriptControl)
         {
 			// Package2Class is a COM object; creating it fails when the DTS runtime is not
 			// registered, and the message names the likely cause.
 			try 
 			{
-                package = new Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2Class();
+                package = new Package2Class();
 			}
 			catch (Exception e) 
 			{
@@ -67,7 +68,7 @@ namespace Torleren.Historian.TaskManager
 
 				SQLDTSPackageTaskInfo task = new SQLDTSPackageTaskInfo(connString, taskID);
 
-				package.OnQueryCancel += new Torleren.TorlerenSCADA.Reports.Interop.DTS.OnQueryCancelEventHandler(package_OnQueryCancel);
+				package.OnQueryCancel += new OnQueryCancelEventHandler(package_OnQueryCancel);
 
 				// A storage file is used when one is given; otherwise the package is loaded from
 				// the server with its credentials.
@@ -108,17 +109,15 @@ namespace Torleren.Historian.TaskManager
 		/// Check if the package did not contain any errors
 		/// </summary>
 		/// <param name="pkg">DTS Package object</param>
-		private bool packageISOK (Torleren.TorlerenSCADA.Reports.Interop.DTS.Package2 pkg)
+		private bool packageISOK (Package2 pkg)
 		{
 			bool allOk = true;
 
-            Torleren.TorlerenSCADA.Reports.Interop.DTS.Step stepItem;
-            foreach (Torleren.TorlerenSCADA.Reports.Interop.DTS.Step stepItem_loopVariable in pkg.Steps)
+            foreach (Step stepItem in pkg.Steps)
             {
-                stepItem = stepItem_loopVariable;
                 // Only the first failed step is reported; the break stops further steps being
                 // checked.
-                if (stepItem.ExecutionResult == Torleren.TorlerenSCADA.Reports.Interop.DTS.DTSStepExecResult.DTSStepExecResult_Failure)
+                if (stepItem.ExecutionResult == DTSStepExecResult.DTSStepExecResult_Failure)
                 {
                     int lErrorCode = 0;
                     string strSource = null;

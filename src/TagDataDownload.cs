@@ -120,10 +120,8 @@ namespace Torleren.Historian.TaskManager
 
         protected void SetTagData(string datasource, string[] tagNames, string[] tagValues)
         {
-            // The reference is cleared right after writing; nothing here disposes or releases it.
-            IHistorian api = Torleren.Historian.HistorianConnector.Remote.GetHistorian();
+            IHistorian api = Remote.GetHistorian();
             api.WriteTags(datasource, tagNames, tagValues);
-            api = null;
         }
 
 
@@ -424,7 +422,7 @@ namespace Torleren.Historian.TaskManager
                     cci.Close();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _downloadTagTaskUserOption = false;
             }

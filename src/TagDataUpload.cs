@@ -132,15 +132,9 @@ namespace Torleren.Historian.TaskManager
 		/// </summary>		
         protected DataTable GetTagData(string datasource, string[] tags, TimeSpan utcOffset)
         {
-            Historian.IHistorian histClient = null;
-            DataTable result = null;
-            // A new historian client is fetched on every call and the reference is dropped right
-            // after the read.
-            histClient = Torleren.Historian.HistorianConnector.Remote.GetHistorian();
-            result = histClient.ReadTags(datasource, tags, utcOffset);
-            histClient = null;
-
-            return result;
+            // A new historian client is fetched on every call.
+            Historian.IHistorian histClient = HistorianConnector.Remote.GetHistorian();
+            return histClient.ReadTags(datasource, tags, utcOffset);
         }
 
         private void openConnection(string destinationConnectionString)
@@ -169,9 +163,7 @@ namespace Torleren.Historian.TaskManager
                         // Each tag data column holds several tag names separated by ';'; for
                         // "A;B;C" three tags are read. A column whose value is null is skipped
                         // through the catch.
-                        char[] nameSep = new char[1];
-                        nameSep[0] = ';';
-                        tmp = taskInfo.SourceColumnValues[i].Split(nameSep);
+                        tmp = taskInfo.SourceColumnValues[i].Split(';');
                     }
                     catch
                     {
@@ -215,9 +207,7 @@ namespace Torleren.Historian.TaskManager
                 atSourceColumns[i].RowCount = 0;
                 try
                 {
-                    char[] nameSep = new char[1];
-                    nameSep[0] = ';';
-                    tokens = taskInfo.SourceColumnValues[i].Split(nameSep);
+                    tokens = taskInfo.SourceColumnValues[i].Split(';');
                 }
                 catch
                 {
@@ -286,7 +276,7 @@ namespace Torleren.Historian.TaskManager
                                 // later rows stay null; shorter columns with several values get
                                 // DBNull explicitly.
                                 if (atSourceColumns[j].RowCount == 1)
-                                    break; ;//cap value
+                                    break; //cap value
                                 dataRow[j] = DBNull.Value;
                                 break;
                             }
@@ -370,7 +360,7 @@ namespace Torleren.Historian.TaskManager
         }
 
 
-        #endregion Table Selection Management
+        #endregion Table Management
         
         /// <summary>
         /// This method accepts a connection and a taskinfo to return a data adapter selecting the
@@ -416,15 +406,15 @@ namespace Torleren.Historian.TaskManager
                 {
                 	// Integer targets keep the part before the culture decimal separator; "12.7"
                 	// becomes "12" when the separator is '.'.
-                	Array str= tagValue.PadLeft(1,'0').Split(decimalSep);
-                    result = str.GetValue(0);
+                	string[] str= tagValue.PadLeft(1,'0').Split(decimalSep);
+                    result = str[0];
                 }
                 else if (type.Equals(typeof(bool)))
                 {
-                	Array str= tagValue.Split(decimalSep);
+                	string[] str= tagValue.Split(decimalSep);
 	                // Only the integer part "0" maps to false; any other text, such as "0.5" or
 	                // "abc", maps to true.
-	                result = (str.GetValue(0).ToString().Trim().Equals("0") ? false : true);
+	                result = (str[0].Trim().Equals("0") ? false : true);
                 }
                 else if (type.Equals(typeof(DateTime)))
                 {

@@ -371,7 +371,6 @@ namespace Torleren.Historian.TaskManager
  
 			//check for a ';'
 			string[] tmp = tagData.Split(';');
-			result = null;
 			// Split always returns at least one element, so tmp[0] is used in practice.
 			if (tmp.Length == 0)
 				result = tagData;

@@ -10,7 +10,6 @@ namespace Torleren.Historian.TaskManager {
 	using Torleren.TorlerenSCADA.Reports.Tracing;
 	using Torleren.Historian.Historian;
 	using Torleren.Historian.HistorianConnector;
-	using Torleren.Historian.TaskManager;
 	using Torleren.Historian.Utilities;
 
 	[ClassInterface(ClassInterfaceType.None)]
@@ -272,10 +271,7 @@ namespace Torleren.Historian.TaskManager {
 		/// <param name="commandField">Preliminary command field</param>
 		/// <returns>Quoted command field</returns>
 		public string AddCommandQuotes(string commandField, string prefix, string suffix) {
-			string cqf = "[";
-			string dqf = '"'.ToString();
-
-			if (!commandField.StartsWith(cqf) && !commandField.StartsWith(dqf)) {
+			if (!commandField.StartsWith("[") && !commandField.StartsWith("\"")) {
 				return (prefix + commandField + suffix);
 			} else {
 				return (commandField);
@@ -633,8 +629,7 @@ namespace Torleren.Historian.TaskManager {
 		    string  dataSourceName;
 			getConfigConnectionString(connectionID, connectionString, out configConnectionString, out dataSourceName);
 			
-			object o = getP2BDSLookUpFromQuery(query, dataSourceName, configConnectionString);
-		    return (o);
+			return (getP2BDSLookUpFromQuery(query, dataSourceName, configConnectionString));
 		}
 
 		#endregion

@@ -21,7 +21,7 @@ namespace Torleren.Historian.TaskManager
         private DateTime taskStart = DateTime.Now;
         private TMQueueHandler tmQueueHandler;
         private TaskTrigger taskTrigger;
-        private Torleren.TorlerenSCADA.Reports.Interop.ScriptControl scriptControl;
+        private ScriptControl scriptControl;
 
         public TaskThread(MessageQueue queue, TMQueueHandler tmQueueHandler) : base(queue)
         {
@@ -128,7 +128,7 @@ namespace Torleren.Historian.TaskManager
         public override void Stop()
         {
             // The flag is read between receives, so a task in progress runs to completion first.
-            stopping = true; ;
+            stopping = true;
         }
 
         /// <summary>
@@ -166,7 +166,6 @@ namespace Torleren.Historian.TaskManager
             {
                 tracer.LogEvent(methodName, 3, "Executing task id = " + taskID.ToString(), TraceLevelEnum.information);
                 executeTask(taskID);
-                return;
             }
         }
 
@@ -257,7 +256,7 @@ namespace Torleren.Historian.TaskManager
             }
             catch (Exception ex)
             {
-                Torleren.TorlerenSCADA.Reports.Tracing.Tracer tracer = new Torleren.TorlerenSCADA.Reports.Tracing.Tracer(typeof(TaskThread));
+                Tracer tracer = new Tracer(typeof(TaskThread));
                 tracer.RegistrySection = "Licensing";
 
                 string text = "Error determining whether the Oracle data source is involved."

@@ -210,37 +210,37 @@ namespace Torleren.Historian.TaskManager
                     case TaskType.UploadSCADATagData:
                         tracer.LogEvent(methodName, 3, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.TagDataUpload(scriptControl);
+                        task = new TagDataUpload(scriptControl);
                         break;
                     case TaskType.DownloadSCADATagData:
                         tracer.LogEvent(methodName, 4, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.TagDataDownload(scriptControl);
+                        task = new TagDataDownload(scriptControl);
                         break;
                     case TaskType.UploadSCADATrends:
                         tracer.LogEvent(methodName, 5, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.TrendDataUpload(scriptControl);
+                        task = new TrendDataUpload(scriptControl);
                         break;
                     case TaskType.UploadHistorianTagData:
                         tracer.LogEvent(methodName, 6, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.HistorianTagUpload(scriptControl);
+                        task = new HistorianTagUpload(scriptControl);
                         break;
                     case TaskType.ActiveXScript:
                         tracer.LogEvent(methodName, 7, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.ActiveXTask(scriptControl);
+                        task = new ActiveXTask(scriptControl);
                         break;
                     case TaskType.SendEmail:
                         tracer.LogEvent(methodName, 8, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.SendEmailTask(scriptControl);
+                        task = new SendEmailTask(scriptControl);
                         break;
                     case TaskType.ExecuteDTSPackage:
                         tracer.LogEvent(methodName, 9, "Processing task: ID=" + taskID.ToString()
                             + ", taskType=" + taskType.ToString(), TraceLevelEnum.information); 
-                        task = new Torleren.Historian.TaskManager.SQLDTSPackage(scriptControl);
+                        task = new SQLDTSPackage(scriptControl);
                         break;
                 } // end switch.
 

@@ -135,10 +135,7 @@ namespace Torleren.Historian.TaskManager
       TimeSpan offset = TimeZone.CurrentTimeZone.GetUtcOffset(queryEnd);
       // Both range ends are converted to UTC before the call. The local offset travels separately
       // in offset.
-      DataTable sourceData = historianServer.ReadTrends(datasource, tags, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(), samplePeriod, columnStyle, offset);
-      historianServer = null;
-
-      return sourceData;
+      return historianServer.ReadTrends(datasource, tags, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(), samplePeriod, columnStyle, offset);
     }
 
     #endregion
@@ -169,8 +166,6 @@ namespace Torleren.Historian.TaskManager
     /// <returns></returns>
     private OleDbDataAdapter getDestinationDataTable(TrendUploadTaskInfo taskInfo, OleDbConnection cn)
     {
-      DataTable dt = new DataTable(taskInfo.DestinationTableName);
-
       // For columns A and B in table T, this builds: SELECT "A", "B" FROM T WHERE 1 = -1. Trim
       // drops the trailing space and TrimEnd drops the last comma.
       string sqlCommand = "SELECT ";
@@ -184,9 +179,7 @@ namespace Torleren.Historian.TaskManager
       // empty. Every row added later is then saved as an insert.
       sqlCommand += " WHERE 1 = -1";
 
-      OleDbDataAdapter ad = new OleDbDataAdapter(sqlCommand, cn);
-
-      return ad;
+      return new OleDbDataAdapter(sqlCommand, cn);
     }
 
     /// <summary>
@@ -200,7 +193,7 @@ namespace Torleren.Historian.TaskManager
       object value = tagValue;
       // Values are split on the first character of the current culture's decimal separator, so the
       // result depends on the thread culture.
-      char decimalSeparator = (char)Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator.ToCharArray().GetValue(0);
+      char decimalSeparator = Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 
       // null value needs to be converted to DBNull
       if (tagValue == null)
@@ -219,15 +212,15 @@ namespace Torleren.Historian.TaskManager
           // Integer targets keep only the part before the decimal separator, which truncates the
           // value: "12.7" gives "12" and "-3.9" gives "-3". The column assignment then converts
           // the text.
-          Array parts = tagValue.PadLeft(1, '0').Split(decimalSeparator);
-          value = parts.GetValue(0);
+          string[] parts = tagValue.PadLeft(1, '0').Split(decimalSeparator);
+          value = parts[0];
         }
         else if (type.Equals(typeof(System.Boolean)))
         {
-          Array parts = tagValue.Split(decimalSeparator);
+          string[] parts = tagValue.Split(decimalSeparator);
           // Any value whose integer part is not "0" becomes true. For example, "0.5" is false,
           // while "2" and "abc" are true.
-          value = (parts.GetValue(0).ToString().Trim().Equals("0") == false);
+          value = (parts[0].Trim().Equals("0") == false);
         }
         else if (type.Equals(typeof(System.DateTime)))
         {
