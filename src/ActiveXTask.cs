@@ -59,7 +59,7 @@ namespace Torleren.Historian.TaskManager
 				OnStart(taskID);
 
 				object returnValue;
-				Int32 javaReturn = 0;
+				Int32 scriptReturn = 0;
 
 				ActiveXTaskInfo task = new ActiveXTaskInfo(connString, taskID);
 				this.taskID = taskID;
@@ -113,14 +113,14 @@ namespace Torleren.Historian.TaskManager
 				// A non-numeric return value makes Convert.ToInt32 throw, and the outer catch
 				// reports it as an error. 0 means success; any other value, for example 3, fails
 				// the task with that number in the message.
-				javaReturn = Convert.ToInt32(returnValue);
-				if (javaReturn == 0)
+				scriptReturn = Convert.ToInt32(returnValue);
+				if (scriptReturn == 0)
 				{
 					OnSuccess(taskID);
 				}
 				else
 				{
-					throw new ApplicationException("The " + task.ActiveXLanguage + " failed with return value: " + javaReturn);
+					throw new ApplicationException("The " + task.ActiveXLanguage + " failed with return value: " + scriptReturn);
 				}
 			}
 			catch (Exception ex)

@@ -58,9 +58,9 @@ namespace Torleren.Historian.TaskManager
                 {
                     // Every worker shares the handler's single queue object; EventThread locks on
                     // it around Receive.
-                    ThreadBase O = new EventThread(this, queue);
-                    objectsOnThread[i] = O;
-                    threads[i] = new System.Threading.Thread(O.Execute);
+                    ThreadBase eventThread = new EventThread(this, queue);
+                    objectsOnThread[i] = eventThread;
+                    threads[i] = new System.Threading.Thread(eventThread.Execute);
                     threads[i].Name = "Event Subscriber" + i.ToString();
                     threads[i].Start();
                 }

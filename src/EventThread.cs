@@ -77,10 +77,10 @@ namespace Torleren.Historian.TaskManager
 						// The body is "connectionString/eventID". A connection string that holds
 						// '/' would shift the parts and make int.Parse fail, which the general
 						// catch logs.
-						string[] temp = headerInfo.Split(messageDelimiter.ToCharArray());
-						string connectionString = temp[0];
+						string[] parts = headerInfo.Split(messageDelimiter.ToCharArray());
+						string connectionString = parts[0];
 
-						int eventID = int.Parse(temp[1]);
+						int eventID = int.Parse(parts[1]);
 
                         tracer.LogEvent(methodName, 4, "Processing event id = " + eventID.ToString(), TraceLevelEnum.Info);
                         executeEvent(connectionString, eventID);

@@ -225,68 +225,68 @@ namespace Torleren.Historian.TaskManager
 					throw new InvalidOperationException(string.Format("Task properties not found for task ID: {0}", taskID));
 				}
 
-				string sqlString, propName;
+				string propValue, propName;
 				// Each row holds one property as a Name and Value pair; a repeated name overwrites
 				// what came before.
 				foreach (DataRow row in table.Rows)
 				{
 					#region Go through all properties in turn and set relevant data into the instance variables
-					sqlString = row["Value"].ToString();
+					propValue = row["Value"].ToString();
 					propName = row["Name"].ToString();
 
 					switch (propName)
 					{
 						#region Properties from tb_Tasks
 						case "DestinationColumns":
-							assertPropertyValue(propName, sqlString);
-							destColumns = sqlString.Split('|');
+							assertPropertyValue(propName, propValue);
+							destColumns = propValue.Split('|');
 							break;
 
 						case "DestinationDataSourceID":
 							// For data source and table IDs, the useful value is the joined column
 							// rather than Value.
-							sqlString = row["ConnectionString"].ToString();
-							assertPropertyValue(propName, sqlString);
-							destConnectionString = Utilities.ConnectionString.RemoveProvider(sqlString);
+							propValue = row["ConnectionString"].ToString();
+							assertPropertyValue(propName, propValue);
+							destConnectionString = Utilities.ConnectionString.RemoveProvider(propValue);
 							break;
 
 						case "DestinationTableID":
-							sqlString = row["DestinationTable"].ToString();
-							assertPropertyValue(propName, sqlString);
-							destTableName = sqlString;
+							propValue = row["DestinationTable"].ToString();
+							assertPropertyValue(propName, propValue);
+							destTableName = propValue;
 							break;
 
 						case "SourceColumns":
-							assertPropertyValue(propName, sqlString);
-							sourceColumns = sqlString.Split('|');
+							assertPropertyValue(propName, propValue);
+							sourceColumns = propValue.Split('|');
 							break;
 
                         case "SourceHistorianFolderID":
-                            assertPropertyValue(propName, sqlString);
-                            sourceHistorianFolderID = sqlString;
+                            assertPropertyValue(propName, propValue);
+                            sourceHistorianFolderID = propValue;
                             break;
 
 						case "SourceTags":
-							assertPropertyValue(propName, sqlString);
-							sourceTags = sqlString.Split('|');
+							assertPropertyValue(propName, propValue);
+							sourceTags = propValue.Split('|');
 							break;
 						#endregion
 
 						#region Properties from Repository
 						case "P2BVariable(\"EndDateTime\")":
-							assertPropertyValue(propName, sqlString);
-							endDateTime = sqlString;
+							assertPropertyValue(propName, propValue);
+							endDateTime = propValue;
 							break;
 
 						case "P2BVariable(\"StartDateTime\")":
-							assertPropertyValue(propName, sqlString);
-							startDateTime = sqlString;
+							assertPropertyValue(propName, propValue);
+							startDateTime = propValue;
 							break;
 
                         // Not checked for empty; an empty or missing period is left to
                         // EvaluateDurationString.
                         case "P2BVariable(\"SamplePeriod\")":
-							samplePeriod = sqlString;
+							samplePeriod = propValue;
 							break;
 						#endregion
                         #region Ignored properties

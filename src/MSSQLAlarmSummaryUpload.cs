@@ -31,8 +31,8 @@ namespace Torleren.Historian.TaskManager
 
 		public override void Execute(string connectionString, int taskID)
 		{
-			int CurrThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-			string msg1 = "Execute():ThreadID=" + CurrThread;
+			int threadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
+			string methodName = "Execute():ThreadID=" + threadID;
 
 			//---------------------------------------------------------
 			// check input parameters are valid

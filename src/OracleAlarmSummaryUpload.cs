@@ -28,8 +28,8 @@ namespace Torleren.Historian.TaskManager
 
 		public override void Execute(string connectionString, int taskID)
 		{
-			int CurrThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-			string msg1 = "Execute():ThreadID=" + CurrThread;
+			int threadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
+			string methodName = "Execute():ThreadID=" + threadID;
 
 			//---------------------------------------------------------
 			// check input parameters are valid
@@ -77,7 +77,7 @@ namespace Torleren.Historian.TaskManager
 
 				// This replaces the connectionString field with the destination string; the task
 				// info has already been read, so later uses of the field refer to the destination.
-				this.openConnection(ati.DestinationConnectionString);
+				this.setDestinationConnectionString(ati.DestinationConnectionString);
 
 				DateTime startDateTime = 
 					(DateTime)this.EvaluateExpression(ati.StartDateTime, this.connectionString);
@@ -88,8 +88,8 @@ namespace Torleren.Historian.TaskManager
 				string onDateTimeColumn = 
 					this.getOnDateTimeColumn(ati.SourceColumns, ati.DestinationColumns);
 
-				// This uses the field set by openConnection above, that is the destination
-				// database.
+				// This uses the field set by setDestinationConnectionString above, that is the
+				// destination database.
 				using (OleDbConnection cn = new OleDbConnection(this.connectionString))
 				{
 					cn.Open();
@@ -155,16 +155,16 @@ namespace Torleren.Historian.TaskManager
 				DateTime fromTime;
 				// Compute returns the column's own type, so the branch follows the actual data
 				// rather than timeType.
-				object mini = sourceDataTable.Compute("Min(OnDateTime)", "");
-				if (mini.GetType() == typeof(System.DateTime))
+				object minOnDateTime = sourceDataTable.Compute("Min(OnDateTime)", "");
+				if (minOnDateTime.GetType() == typeof(System.DateTime))
 				{
-					fromTime = (DateTime)mini;
+					fromTime = (DateTime)minOnDateTime;
 				}
 				else
 				{
 					// The string branch assumes a form DateTime.Parse accepts under the current
 					// culture, and that the lexical minimum is the earliest time.
-					fromTime = DateTime.Parse((string)mini);
+					fromTime = DateTime.Parse((string)minOnDateTime);
 				}
 
 				// get all existing destination records that fall within the date range
@@ -195,7 +195,7 @@ namespace Torleren.Historian.TaskManager
 
 
 
-		private void openConnection(string destinationConnectionString)
+		private void setDestinationConnectionString(string destinationConnectionString)
 		{
 			string cnStr = destinationConnectionString;
 

@@ -52,8 +52,8 @@ namespace Torleren.Historian.TaskManager
 
         public override void Execute(string connectionString, int taskID)
         {
-            int CurrThread = Thread.CurrentThread.ManagedThreadId;
-            string msg1 = "Execute():ThreadID=" + CurrThread;
+            int threadID = Thread.CurrentThread.ManagedThreadId;
+            string methodName = "Execute():ThreadID=" + threadID;
 
             //---------------------------------------------------------
             // check input parameters are valid
@@ -104,7 +104,7 @@ namespace Torleren.Historian.TaskManager
 
                 // Sets the connectionString field to the source database; the task info has
                 // already been read with the original value.
-                openConnection(taskInfo.SourceConnectionString);
+                setSourceConnectionString(taskInfo.SourceConnectionString);
                 getTagSourceData(taskInfo, ref tagNames, ref tagValues);
                 SetTagData(taskInfo.DestinationDataSourceName, tagNames, tagValues);
 
@@ -125,7 +125,7 @@ namespace Torleren.Historian.TaskManager
         }
 
 
-        private void openConnection(string sourceConnectionString)
+        private void setSourceConnectionString(string sourceConnectionString)
         {
             string cnStr = sourceConnectionString;
 
@@ -387,28 +387,28 @@ namespace Torleren.Historian.TaskManager
             {
                 // CreateSubKey with write access creates the key if missing, so this needs write
                 // rights to HKLM; any failure falls back to false.
-                using (RegistryKey cci = Registry.LocalMachine.CreateSubKey(registrySubKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                using (RegistryKey optionKey = Registry.LocalMachine.CreateSubKey(registrySubKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
 
-                    if (cci != null)
+                    if (optionKey != null)
                     {
 
-                        string[] valueNames = cci.GetValueNames();
+                        string[] valueNames = optionKey.GetValueNames();
 
                         if (!valueNames.Contains<string>(valueName))
                         {
                             // A missing value is created as 0, so the default is the per-column
                             // (false) mode.
-                            cci.SetValue(valueName, 0, RegistryValueKind.DWord);
+                            optionKey.SetValue(valueName, 0, RegistryValueKind.DWord);
                         }
 
-                        object regVal = cci.GetValue(valueName);
+                        object regVal = optionKey.GetValue(valueName);
 
                         if (regVal == null)
                         {
                             _downloadTagTaskUserOption = false;
                             regVal = 0;
-                            cci.SetValue(valueName, regVal, RegistryValueKind.DWord);
+                            optionKey.SetValue(valueName, regVal, RegistryValueKind.DWord);
                         }
                         else
                         {
@@ -417,9 +417,9 @@ namespace Torleren.Historian.TaskManager
                         }
                     }
 
-                    // cci.Close is called after the null check, so a null key throws here and the
-                    // catch returns false.
-                    cci.Close();
+                    // optionKey.Close is called after the null check, so a null key throws here and
+                    // the catch returns false.
+                    optionKey.Close();
                 }
             }
             catch (Exception)

@@ -47,7 +47,7 @@ namespace Torleren.Historian.TaskManager
         {
             int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
-            string traceMessage = "Execute():ThreadID=" + threadId.ToString();
+            string methodName = "Execute():ThreadID=" + threadId.ToString();
 
             //parameter validation
             if (connectionString == null)
@@ -74,14 +74,14 @@ namespace Torleren.Historian.TaskManager
             OnStart(taskID);
             try
             {
-                tracer.LogEvent(traceMessage, 0x1, "this.connectionString=" + this.connectionString, TorlerenSCADA.Reports.Tracing.TraceLevelEnum.High);
+                tracer.LogEvent(methodName, 0x1, "this.connectionString=" + this.connectionString, TorlerenSCADA.Reports.Tracing.TraceLevelEnum.High);
                  
                 TagUploadTaskInfo taskInfo = new TagUploadTaskInfo(this.connectionString, this.taskID);               
 
                 string[] tag_list = getTagList(taskInfo);
                 TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
                 
-                tracer.LogEvent(traceMessage, 0x2, "taskInfo.SourceDataSourceName=" + taskInfo.SourceDataSourceName + "\n"
+                tracer.LogEvent(methodName, 0x2, "taskInfo.SourceDataSourceName=" + taskInfo.SourceDataSourceName + "\n"
                 +"taskInfo.DestinationConnectionString=" + taskInfo.DestinationConnectionString, TorlerenSCADA.Reports.Tracing.TraceLevelEnum.High);
 
                 using (DataTable sourceData = GetTagData(taskInfo.SourceDataSourceName, tag_list,utcOffset))
@@ -91,7 +91,7 @@ namespace Torleren.Historian.TaskManager
                         // Rewrites the inherited connectionString field, adding an SQLNCLI11
                         // provider when none is given, so the OleDbConnection below opens the
                         // destination database and not the task database.
-                        openConnection(taskInfo.DestinationConnectionString);
+                        setDestinationConnectionString(taskInfo.DestinationConnectionString);
                         using (OleDbConnection cn = new OleDbConnection(this.connectionString))
                         {
                             cn.Open();
@@ -137,7 +137,7 @@ namespace Torleren.Historian.TaskManager
             return histClient.ReadTags(datasource, tags, utcOffset);
         }
 
-        private void openConnection(string destinationConnectionString)
+        private void setDestinationConnectionString(string destinationConnectionString)
         {
             string connectionStr = destinationConnectionString;
             //check whether driver specifier has been specified correctly and if not then set a default

@@ -137,7 +137,7 @@ namespace Torleren.Historian.TaskManager
         private void loadProperties()
         {
             int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-            string traceMessage = "loadProperties():ThreadID=" + threadId.ToString();
+            string methodName = "loadProperties():ThreadID=" + threadId.ToString();
             string sqlCmd;
 
             using (DataTable dataTable = new DataTable())
@@ -231,14 +231,14 @@ namespace Torleren.Historian.TaskManager
                             // the "key" group; a duplicate key throws.
                             if(Task.P2BVariableRegex.IsMatch(name))
                             {
-                                tracer.LogEvent(traceMessage, 0x1, "name=" + name + ", matched.", TraceLevelEnum.High);
+                                tracer.LogEvent(methodName, 0x1, "name=" + name + ", matched.", TraceLevelEnum.High);
                                 string P2BVariableKey = Task.P2BVariableRegex.Match(name).Groups["key"].Value;
                                 p2bVariables.Add(P2BVariableKey, value);
-                                tracer.LogEvent(traceMessage, 0x2, "(" + value + ") added to p2bVariables. key=" + P2BVariableKey 
+                                tracer.LogEvent(methodName, 0x2, "(" + value + ") added to p2bVariables. key=" + P2BVariableKey 
                                 + ". p2bVariables.Count=" + p2bVariables.Count.ToString(), TraceLevelEnum.High);
                             }
                             else
-                                tracer.LogEvent(traceMessage,0x3,String.Format("Unknown property for task with id '{0}': '{1}'.", taskID, name), TraceLevelEnum.Medium);
+                                tracer.LogEvent(methodName,0x3,String.Format("Unknown property for task with id '{0}': '{1}'.", taskID, name), TraceLevelEnum.Medium);
                             break;
                     } // switch
                 }// foreach
@@ -367,13 +367,13 @@ namespace Torleren.Historian.TaskManager
 			{
 				throw new InvalidOperationException(String.Format("the connection string does not contain '{0}'.",key));
 			}
-			string tagData = connectionString.Substring(position + searchKey.Length);
+			string valueAndRest = connectionString.Substring(position + searchKey.Length);
  
 			//check for a ';'
-			string[] tmp = tagData.Split(';');
+			string[] tmp = valueAndRest.Split(';');
 			// Split always returns at least one element, so tmp[0] is used in practice.
 			if (tmp.Length == 0)
-				result = tagData;
+				result = valueAndRest;
 			else
 				result = tmp[0];
 

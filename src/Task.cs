@@ -208,20 +208,20 @@ namespace Torleren.Historian.TaskManager {
 
 		public double EvaluateDurationString(string expression, string connection)
 		{
-			double values = 0;
+			double seconds = 0;
 			expression = expression.Trim();
 			if (expression.Length > 0)
 			{
 				object returnValue = this.EvaluateExpression(expression, connection);
 				if (returnValue is string)
 				{
-					values = Translator.ParseDurationString((string) returnValue).TotalSeconds;
+					seconds = Translator.ParseDurationString((string) returnValue).TotalSeconds;
 				}
 				else if (returnValue != null)
 				{
 					try
 					{
-						values = Convert.ToDouble(returnValue);
+						seconds = Convert.ToDouble(returnValue);
 					}
 					catch
 					{
@@ -233,7 +233,7 @@ namespace Torleren.Historian.TaskManager {
 					throw new FormatException("Invalid syntax.");
 				}
 			}
-			return values;
+			return seconds;
 		}
 		
 		/// <summary>

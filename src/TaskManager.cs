@@ -116,7 +116,7 @@ namespace Torleren.Historian.TaskManager
 
   #endregion
 
-  #region StartupParams Enumeration
+  #region EventState Enumeration
   /// <summary>
   /// valid startup parameters used to denote event type.
   /// </summary>
@@ -170,7 +170,7 @@ namespace Torleren.Historian.TaskManager
   }
   #endregion
 
-  #region IQueueReader Interface
+  #region IQueueHandler Interface
   /// <summary>
   /// defines an interface for a queue reader class.
   /// </summary>

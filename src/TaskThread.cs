@@ -143,11 +143,11 @@ namespace Torleren.Historian.TaskManager
             string body = (string)msg.Body;
             tracer.LogEvent(methodName, 2, "msg body received", TraceLevelEnum.diagnostic);
 
-            string[] strArray = body.Split('/');
+            string[] parts = body.Split('/');
             // Only this field is stored. The task itself uses the connection string from
             // configuration, not the one in the message.
-            connectionString = strArray[0];
-            taskID = int.Parse(strArray[1]);
+            connectionString = parts[0];
+            taskID = int.Parse(parts[1]);
 
             bool isTaskAddedToDict = false;
 

@@ -40,7 +40,7 @@ namespace Torleren.Historian.TaskManager
     public override void Execute(string connectionString, int taskID)
     {
       int threadID = Thread.CurrentThread.ManagedThreadId;
-      string message = "Execute():ThreadID=" + threadID;
+      string methodName = "Execute():ThreadID=" + threadID;
 
       if (connectionString == null)
       {
@@ -89,10 +89,10 @@ namespace Torleren.Historian.TaskManager
         // 2.
         DataTable sourceData = GetTrendData(taskInfo.SourceDataSourceName, sourceTags, queryStart, queryEnd, samplePeriod, (int)taskInfo.SourceColumnStyle);
 
-        // openConnection replaces this.connectionString with the destination string. The
-        // OleDbConnection below therefore opens the destination database, not the configuration
-        // database, so this call must come first.
-        openConnection(taskInfo.DestinationConnectionString);
+        // setDestinationConnectionString replaces this.connectionString with the destination
+        // string. The OleDbConnection below therefore opens the destination database, not the
+        // configuration database, so this call must come first.
+        setDestinationConnectionString(taskInfo.DestinationConnectionString);
 
         using (OleDbConnection cn = new OleDbConnection(this.connectionString))
         {
@@ -141,10 +141,10 @@ namespace Torleren.Historian.TaskManager
     #endregion
 
     /// <summary>
-    /// Opens the connection.
+    /// Uses the destination connection string from now on.
     /// </summary>
     /// <param name="destinationConnectionString">The destination connection string.</param>
-    private void openConnection(string destinationConnectionString)
+    private void setDestinationConnectionString(string destinationConnectionString)
     {
       string tmpConnectionString = destinationConnectionString;
       // The match is case sensitive. A string without "Provider=" gets the SQL Server Native
@@ -266,16 +266,16 @@ namespace Torleren.Historian.TaskManager
         DataRow newDestinationRow = destinationData.NewRow();
         // Columns are mapped by position: source column i feeds destination column i. The settings
         // loader checks only that the configured name lists have equal length.
-        for (int iIterator = 0; iIterator < taskInfo.SourceColumns.Length; iIterator++)
+        for (int column = 0; column < taskInfo.SourceColumns.Length; column++)
         {
           string tagValue = null;
-          if (!row.IsNull(iIterator))
+          if (!row.IsNull(column))
           {
-            tagValue = row[iIterator].ToString();
+            tagValue = row[column].ToString();
           }
           // If a value cannot be stored in the column type, this throws. That aborts the task
           // before Update, so no rows from this run are inserted.
-          newDestinationRow[iIterator] = convertToType(destinationData.Columns[iIterator].DataType, tagValue);
+          newDestinationRow[column] = convertToType(destinationData.Columns[column].DataType, tagValue);
         }
         destinationData.Rows.Add(newDestinationRow);
       }
